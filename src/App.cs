@@ -7,6 +7,7 @@ using Microsoft.IdentityModel.Clients.ActiveDirectory;
 using TMSApp.Helpers;
 using Xamarin.Essentials;
 using System.Net;
+using System.Configuration;
 
 namespace TMSApp
 {
@@ -66,12 +67,13 @@ namespace TMSApp
         public static bool IsNetworkAccessing { get; set; }
 
         /// <summary>
-        /// Probes a public site. Any exception, including a timeout, counts as offline.
+        /// Probes the ConnectionProbeUrl setting's address, a public site when it is absent. Any
+        /// exception, including a timeout, counts as offline.
         /// IsNetworkAccessing keeps the last result.
         /// </summary>
         public static async Task<bool> CheckConnection()
         {
-            var request = WebRequest.Create("http://www.microsoft.com/");
+            var request = WebRequest.Create(ConfigurationManager.AppSettings["ConnectionProbeUrl"] ?? "http://www.microsoft.com/");
             // The timeout is in milliseconds: 20000 is 20 seconds.
             request.Timeout =20000;
 

@@ -2,11 +2,10 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Android.App;
-using Android.OS;
-using Android.Widget;
-using Java.Net;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
 using Xamarin.Forms;
+
+[assembly: Dependency(typeof(TMSApp.Droid.AzureAuthenticator))]
 
 namespace TMSApp.Droid
 {

@@ -3,20 +3,14 @@ using Android.App;
 using Android.Content.PM;
 using Android.OS;
 using Android.Support.V4.App;
-using Android.Support.V4.Content;
 using Plugin.CurrentActivity;
 using Android.Runtime;
 using Plugin.Permissions;
 using Xamarin.Forms;
 using Xamarin.Forms.Maps;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
-using Android.Content;
-using TMSApp.Pages;
 using TMSApp.Helpers;
 using TMSApp.Droid;
-using Android.Preferences;
-using Android.Content.Res;
-using TMSApp.Resources;
 
 namespace TMSApp.Droid
 {

@@ -8,7 +8,7 @@ using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Essentials;
 using static TMSApp.Helpers.EmployeesView;
-using static TMSApp.Droid.TMSAppWebService;
+using TMSApp.Droid.TMSAppWebService;
 
 namespace TMSApp.Helpers
 {

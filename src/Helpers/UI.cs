@@ -5,7 +5,7 @@ namespace TMSApp.Helpers
     /// <summary>
     /// Shared colours and control builders, so that forms keep a uniform look.
     /// </summary>
-    public class UI
+    public static class UI
     {
         public static Color BackgroundColour
         {
@@ -37,7 +37,7 @@ namespace TMSApp.Helpers
         /// Builds a label of fixed width 100 followed by the control, so label and field columns
         /// line up across rows; a null entry gives a label on its own.
         /// </summary>
-        public static StackLayout LabelForEntry(View entry, string text, int entryWidthRequest = 0)
+        public static StackLayout LabelForEntry(this View entry, string text, int entryWidthRequest = 0)
         {
             StackLayout layout = new StackLayout
             {

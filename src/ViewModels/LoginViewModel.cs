@@ -8,14 +8,9 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xamarin.Forms;
-using TMSApp.Model;
-using TMSApp.Warehouse;
 using TMSApp.Droid;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
-using GoogleAuthenticatorDemo;
-using GoogleAuthenticatorDemo.Views;
 using Google.Authenticator;
-using TMSApp.AdfsDependency;
 
 namespace TMSApp.ViewModels
 {
