@@ -7,7 +7,7 @@ namespace TMSApp.Tests
         [Fact]
         public void SignInPageShowsAndABlankCustomerIdIsRefused()
         {
-            using (var app = new AppProcess())
+            using (var app = RunningProgram.StartApp())
             {
                 var screen = app.Screen("Sign In");
                 Assert.Contains("Entry [Customer ID]", screen);

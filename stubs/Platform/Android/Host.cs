@@ -91,15 +91,17 @@ namespace Android.App
             string line;
             while ((line = Console.ReadLine()) != null)
             {
-                var typed = line.Trim();
+                var typed = line.TrimStart();
                 Post(() => Input(typed), true);
             }
             Post(() => Environment.Exit(0), false);
         }
 
-        /// <summary>Sends Appearing and Disappearing as a phone does when the main page is set or replaced.</summary>
+        /// <summary>Sends Appearing and Disappearing as a phone does once the main page is set or replaced, and when a tab is selected.</summary>
         internal static void Show(Page page)
         {
+            if (page == shown)
+                return;
             if (shown != null)
                 ((IPageController)shown).SendDisappearing();
             shown = page;
@@ -111,10 +113,13 @@ namespace Android.App
                 var current = tabs.CurrentPage;
                 tabs.CurrentPageChanged += (sender, e) =>
                 {
-                    if (current != null)
-                        ((IPageController)current).SendDisappearing();
+                    var previous = current;
                     current = tabs.CurrentPage;
-                    ((IPageController)current).SendAppearing();
+                    Post(() =>
+                    {
+                        ((IPageController)previous)?.SendDisappearing();
+                        ((IPageController)current).SendAppearing();
+                    }, true);
                 };
             }
             ((IPageController)page).SendAppearing();
@@ -172,13 +177,14 @@ namespace Android.App
             if (alerts.Count > 0)
             {
                 var alert = alerts.Dequeue();
-                alert.SetResult(alert.Accept != null && (line == "1" || line.Equals(alert.Accept, StringComparison.OrdinalIgnoreCase)));
+                alert.SetResult(alert.Accept != null && (line.Trim() == "1" || line.Trim().Equals(alert.Accept, StringComparison.OrdinalIgnoreCase)));
                 if (alerts.Count > 0)
                     ShowAlert(alerts.Peek());
                 return;
             }
             var words = line.Split(new[] { ' ' }, 2);
             var text = words.Length > 1 ? words[1].Trim() : null;
+            line = line.Trim();
             if (line == "quit")
                 Environment.Exit(0);
             else if (words[0] == "tab" && Xamarin.Forms.Application.Current.MainPage is TabbedPage tabs)

@@ -23,7 +23,7 @@ namespace Xamarin.Forms.Platform.Android
             application.PropertyChanged += (sender, e) =>
             {
                 if (e.PropertyName == nameof(Application.MainPage))
-                    Host.Show(application.MainPage);
+                    Host.Post(() => Host.Show(application.MainPage), true);
             };
             Host.Show(application.MainPage);
         }

@@ -39,7 +39,8 @@ namespace TMSApp.Droid.TMSAppWebService {
 
         /// <remarks/>
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/ITMSAppWebService/GetMovementDataForToday", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
-        [return: System.Xml.Serialization.XmlElementAttribute(IsNullable=true)]
+        [return: System.Xml.Serialization.XmlArrayAttribute(IsNullable=true)]
+        [return: System.Xml.Serialization.XmlArrayItemAttribute(Namespace="http://schemas.datacontract.org/2004/07/TMSAppWebService")]
         public MovementData[] GetMovementDataForToday([System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] string username, [System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] byte[] passwordHashed) {
             object[] results = this.Invoke("GetMovementDataForToday", new object[] {username, passwordHashed});
             return ((MovementData[])(results[0]));
@@ -47,7 +48,8 @@ namespace TMSApp.Droid.TMSAppWebService {
 
         /// <remarks/>
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/ITMSAppWebService/GetAllMovementDataForDay", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
-        [return: System.Xml.Serialization.XmlElementAttribute(IsNullable=true)]
+        [return: System.Xml.Serialization.XmlArrayAttribute(IsNullable=true)]
+        [return: System.Xml.Serialization.XmlArrayItemAttribute(Namespace="http://schemas.datacontract.org/2004/07/TMSAppWebService")]
         public MovementData[] GetAllMovementDataForDay([System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] string username, [System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] byte[] passwordHashed, System.DateTime day, [System.Xml.Serialization.XmlIgnoreAttribute()] bool daySpecified, int locationId, [System.Xml.Serialization.XmlIgnoreAttribute()] bool locationIdSpecified) {
             object[] results = this.Invoke("GetAllMovementDataForDay", new object[] {username, passwordHashed, day, daySpecified, locationId, locationIdSpecified});
             return ((MovementData[])(results[0]));
@@ -114,7 +116,8 @@ namespace TMSApp.Droid.TMSAppWebService {
 
         /// <remarks/>
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/ITMSAppWebService/GetMovementDataForApproval", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
-        [return: System.Xml.Serialization.XmlElementAttribute(IsNullable=true)]
+        [return: System.Xml.Serialization.XmlArrayAttribute(IsNullable=true)]
+        [return: System.Xml.Serialization.XmlArrayItemAttribute(Namespace="http://schemas.datacontract.org/2004/07/TMSAppWebService")]
         public MovementData[] GetMovementDataForApproval([System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] string username, [System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] byte[] passwordHashed, int currentPage, [System.Xml.Serialization.XmlIgnoreAttribute()] bool currentPageSpecified) {
             object[] results = this.Invoke("GetMovementDataForApproval", new object[] {username, passwordHashed, currentPage, currentPageSpecified});
             return ((MovementData[])(results[0]));
@@ -136,7 +139,8 @@ namespace TMSApp.Droid.TMSAppWebService {
 
         /// <remarks/>
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/ITMSAppWebService/GetWorkersFiltered", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
-        [return: System.Xml.Serialization.XmlElementAttribute(IsNullable=true)]
+        [return: System.Xml.Serialization.XmlArrayAttribute(IsNullable=true)]
+        [return: System.Xml.Serialization.XmlArrayItemAttribute(Namespace="http://schemas.datacontract.org/2004/07/TMSAppWebService")]
         public UserData[] GetWorkersFiltered([System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] string username, [System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] byte[] passwordHashed, [System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] string nameOrNRIC, int maxResults, [System.Xml.Serialization.XmlIgnoreAttribute()] bool maxResultsSpecified, bool includeLastMovement, [System.Xml.Serialization.XmlIgnoreAttribute()] bool includeLastMovementSpecified, int locationId, [System.Xml.Serialization.XmlIgnoreAttribute()] bool locationIdSpecified) {
             object[] results = this.Invoke("GetWorkersFiltered", new object[] {username, passwordHashed, nameOrNRIC, maxResults, maxResultsSpecified, includeLastMovement, includeLastMovementSpecified, locationId, locationIdSpecified});
             return ((UserData[])(results[0]));
@@ -164,7 +168,8 @@ namespace TMSApp.Droid.TMSAppWebService {
 
         /// <remarks/>
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/ITMSAppWebService/GetLocations", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
-        [return: System.Xml.Serialization.XmlElementAttribute(IsNullable=true)]
+        [return: System.Xml.Serialization.XmlArrayAttribute(IsNullable=true)]
+        [return: System.Xml.Serialization.XmlArrayItemAttribute(Namespace="http://schemas.datacontract.org/2004/07/TMSAppWebService")]
         public LocationData[] GetLocations() {
             object[] results = this.Invoke("GetLocations", new object[] {});
             return ((LocationData[])(results[0]));
@@ -172,7 +177,8 @@ namespace TMSApp.Droid.TMSAppWebService {
 
         /// <remarks/>
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/ITMSAppWebService/GetUserLocations", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
-        [return: System.Xml.Serialization.XmlElementAttribute(IsNullable=true)]
+        [return: System.Xml.Serialization.XmlArrayAttribute(IsNullable=true)]
+        [return: System.Xml.Serialization.XmlArrayItemAttribute(Namespace="http://schemas.datacontract.org/2004/07/TMSAppWebService")]
         public LocationData[] GetUserLocations([System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] string username) {
             object[] results = this.Invoke("GetUserLocations", new object[] {username});
             return ((LocationData[])(results[0]));
@@ -180,7 +186,8 @@ namespace TMSApp.Droid.TMSAppWebService {
 
         /// <remarks/>
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/ITMSAppWebService/GetRemarks", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
-        [return: System.Xml.Serialization.XmlElementAttribute(IsNullable=true)]
+        [return: System.Xml.Serialization.XmlArrayAttribute(IsNullable=true)]
+        [return: System.Xml.Serialization.XmlArrayItemAttribute(Namespace="http://schemas.datacontract.org/2004/07/TMSAppWebService")]
         public RemarksList[] GetRemarks([System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] string username) {
             object[] results = this.Invoke("GetRemarks", new object[] {username});
             return ((RemarksList[])(results[0]));
@@ -188,7 +195,8 @@ namespace TMSApp.Droid.TMSAppWebService {
 
         /// <remarks/>
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/ITMSAppWebService/GetEmployeesForLocations", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
-        [return: System.Xml.Serialization.XmlElementAttribute(IsNullable=true)]
+        [return: System.Xml.Serialization.XmlArrayAttribute(IsNullable=true)]
+        [return: System.Xml.Serialization.XmlArrayItemAttribute(Namespace="http://schemas.datacontract.org/2004/07/TMSAppWebService")]
         public EmployeesForLocationList[] GetEmployeesForLocations([System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] string username, int locationId, [System.Xml.Serialization.XmlIgnoreAttribute()] bool locationIdSpecified, System.DateTime clockDate, [System.Xml.Serialization.XmlIgnoreAttribute()] bool clockDateSpecified) {
             object[] results = this.Invoke("GetEmployeesForLocations", new object[] {username, locationId, locationIdSpecified, clockDate, clockDateSpecified});
             return ((EmployeesForLocationList[])(results[0]));
@@ -196,7 +204,7 @@ namespace TMSApp.Droid.TMSAppWebService {
 
         /// <remarks/>
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/ITMSAppWebService/AddUpdateMassClockinOut", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
-        public void AddUpdateMassClockinOut([System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] EmployeesForLocationList[] massClockInOut, System.DateTime clockDate, [System.Xml.Serialization.XmlIgnoreAttribute()] bool clockDateSpecified, [System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] ref string errorMsg, [System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] string username, out bool AddUpdateMassClockinOutResult, [System.Xml.Serialization.XmlIgnoreAttribute()] out bool AddUpdateMassClockinOutResultSpecified) {
+        public void AddUpdateMassClockinOut([System.Xml.Serialization.XmlArrayAttribute(IsNullable=true)] [System.Xml.Serialization.XmlArrayItemAttribute(Namespace="http://schemas.datacontract.org/2004/07/TMSAppWebService")] EmployeesForLocationList[] massClockInOut, System.DateTime clockDate, [System.Xml.Serialization.XmlIgnoreAttribute()] bool clockDateSpecified, [System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] ref string errorMsg, [System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] string username, out bool AddUpdateMassClockinOutResult, [System.Xml.Serialization.XmlIgnoreAttribute()] out bool AddUpdateMassClockinOutResultSpecified) {
             object[] results = this.Invoke("AddUpdateMassClockinOut", new object[] {massClockInOut, clockDate, clockDateSpecified, errorMsg, username});
             AddUpdateMassClockinOutResult = ((bool)(results[0]));
             AddUpdateMassClockinOutResultSpecified = ((bool)(results[1]));
