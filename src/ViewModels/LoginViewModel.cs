@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Data;
 using System.Net;
 using System.Security.Cryptography;
+using System.Configuration;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xamarin.Forms;
@@ -656,7 +657,8 @@ namespace TMSApp.ViewModels
                 {
                     DataRow drow = ds.Tables[0].Rows[0];
 
-                    String GraphResourceURI = "https://graph.microsoft.com";
+                    // The profile service comes from the GraphResourceURI setting, a public site when it is absent.
+                    String GraphResourceURI = ConfigurationManager.AppSettings["GraphResourceURI"] ?? "https://graph.microsoft.com";
                     if (drow["ADFS_SSO_ENABLED"].ToString().Trim() == "Y")
                     {
                         string clientID, tenantURL, returnURL;

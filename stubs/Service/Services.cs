@@ -183,7 +183,7 @@ namespace TMSApp.Service
                 data.DayRemarks.TryGetValue(e.Id + "/" + clockDate.Date.ToString("yyyy-MM-dd"), out var remark);
                 return new EmployeesForLocationList
                 {
-                    EmpCode = e.Code, EmployeeName = e.Name, UserId = e.Id, LocationId = locationId, Remarks = remark ?? "",
+                    EmpCode = e.Code, EmployeeName = e.Name, UserId = e.Id, UserIdSpecified = true, LocationId = locationId, LocationIdSpecified = true, Remarks = remark ?? "",
                     ClockIn = day.FirstOrDefault(m => m.Type == MovementTypeEnum.ClockIn)?.ClockTime,
                     ClockOut = day.LastOrDefault(m => m.Type == MovementTypeEnum.ClockOut)?.ClockTime
                 };

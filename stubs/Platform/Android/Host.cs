@@ -59,8 +59,7 @@ namespace Android.App
             MessagingCenter.Subscribe<Page, AlertArguments>(subscriber, "Xamarin.SendAlert", (page, alert) =>
             {
                 alerts.Enqueue(alert);
-                if (alerts.Count == 1)
-                    ShowAlert(alert);
+                dirty = true;
             });
             var launcher = app.GetTypes().First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
             Post(() => ((Activity)Activator.CreateInstance(launcher)).Start(new Android.OS.Bundle()), true);
@@ -166,6 +165,7 @@ namespace Android.App
             };
         }
 
+        /// <summary>An alert shows as its own block after the screen, until a typed line answers it.</summary>
         static void ShowAlert(AlertArguments alert)
         {
             WriteLine(string.Format("--- Alert: {0} ---{1}{2}{1}{3}", alert.Title, Environment.NewLine, alert.Message,
@@ -178,8 +178,6 @@ namespace Android.App
             {
                 var alert = alerts.Dequeue();
                 alert.SetResult(alert.Accept != null && (line.Trim() == "1" || line.Trim().Equals(alert.Accept, StringComparison.OrdinalIgnoreCase)));
-                if (alerts.Count > 0)
-                    ShowAlert(alerts.Peek());
                 return;
             }
             var words = line.Split(new[] { ' ' }, 2);
@@ -195,7 +193,16 @@ namespace Android.App
                 Plugin.Geolocator.Geolocator.MoveTo(double.Parse(position[0], CultureInfo.InvariantCulture), double.Parse(position[1], CultureInfo.InvariantCulture));
             }
             else if (int.TryParse(words[0], out var number) && number >= 1 && number <= elements.Count)
-                Touch(elements[number - 1], text);
+            {
+                try
+                {
+                    Touch(elements[number - 1], text);
+                }
+                catch (FormatException)
+                {
+                    WriteLine("? A date is typed as 2026-12-13, a time as 08:30.");
+                }
+            }
             else if (line != "")
                 WriteLine("? Type a line's number (and text), tab NAME, gps LAT LONG, an empty line, or quit.");
         }
@@ -296,7 +303,7 @@ namespace Android.App
                         Add(screen, pin, string.Format("Pin: {0} ({1}, {2})", pin.Label, pin.Position.Latitude, pin.Position.Longitude));
                     break;
                 case ZXingScannerView camera:
-                    Add(screen, camera, "Camera" + (camera.IsScanning ? " (scanning: type the number and a code)" : ""));
+                    Add(screen, camera, "Camera" + (camera.IsScanning && camera.IsAnalyzing ? " (scanning: type the number and a code)" : ""));
                     break;
                 case Image image when image.Source is StreamImageSource:
                     Add(screen, image, "Photo");

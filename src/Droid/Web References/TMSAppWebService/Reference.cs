@@ -206,9 +206,9 @@ namespace TMSApp.Droid.TMSAppWebService {
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/ITMSAppWebService/AddUpdateMassClockinOut", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
         public void AddUpdateMassClockinOut([System.Xml.Serialization.XmlArrayAttribute(IsNullable=true)] [System.Xml.Serialization.XmlArrayItemAttribute(Namespace="http://schemas.datacontract.org/2004/07/TMSAppWebService")] EmployeesForLocationList[] massClockInOut, System.DateTime clockDate, [System.Xml.Serialization.XmlIgnoreAttribute()] bool clockDateSpecified, [System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] ref string errorMsg, [System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] string username, out bool AddUpdateMassClockinOutResult, [System.Xml.Serialization.XmlIgnoreAttribute()] out bool AddUpdateMassClockinOutResultSpecified) {
             object[] results = this.Invoke("AddUpdateMassClockinOut", new object[] {massClockInOut, clockDate, clockDateSpecified, errorMsg, username});
-            AddUpdateMassClockinOutResult = ((bool)(results[0]));
-            AddUpdateMassClockinOutResultSpecified = ((bool)(results[1]));
-            errorMsg = ((string)(results[2]));
+            errorMsg = ((string)(results[0]));
+            AddUpdateMassClockinOutResult = ((bool)(results[1]));
+            AddUpdateMassClockinOutResultSpecified = ((bool)(results[2]));
         }
 
         /// <remarks/>
@@ -247,18 +247,18 @@ namespace TMSApp.Droid.TMSAppWebService {
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/ITMSAppWebService/CheckTwoFAByUser", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
         public void CheckTwoFAByUser([System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] string userId, [System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] ref string googleAuthkey, out bool CheckTwoFAByUserResult, [System.Xml.Serialization.XmlIgnoreAttribute()] out bool CheckTwoFAByUserResultSpecified) {
             object[] results = this.Invoke("CheckTwoFAByUser", new object[] {userId, googleAuthkey});
-            CheckTwoFAByUserResult = ((bool)(results[0]));
-            CheckTwoFAByUserResultSpecified = ((bool)(results[1]));
-            googleAuthkey = ((string)(results[2]));
+            googleAuthkey = ((string)(results[0]));
+            CheckTwoFAByUserResult = ((bool)(results[1]));
+            CheckTwoFAByUserResultSpecified = ((bool)(results[2]));
         }
 
         /// <remarks/>
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/ITMSAppWebService/SendOTPTwoFAEmail", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
         public void SendOTPTwoFAEmail([System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] string otp, [System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] string userId, [System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] string timerexpiry, [System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] ref string errorMsg, [System.Xml.Serialization.XmlElementAttribute(IsNullable=true)] string routine, out bool SendOTPTwoFAEmailResult, [System.Xml.Serialization.XmlIgnoreAttribute()] out bool SendOTPTwoFAEmailResultSpecified) {
             object[] results = this.Invoke("SendOTPTwoFAEmail", new object[] {otp, userId, timerexpiry, errorMsg, routine});
-            SendOTPTwoFAEmailResult = ((bool)(results[0]));
-            SendOTPTwoFAEmailResultSpecified = ((bool)(results[1]));
-            errorMsg = ((string)(results[2]));
+            errorMsg = ((string)(results[0]));
+            SendOTPTwoFAEmailResult = ((bool)(results[1]));
+            SendOTPTwoFAEmailResultSpecified = ((bool)(results[2]));
         }
 
         /// <remarks/>
