@@ -33,9 +33,13 @@ namespace TMSApp.Tests
             {
                 SignIn(app, "DEMO", "supervisor", "wrong");
                 app.WaitFor("Login Failed");
-                app.Type("OK", "4 ", "5");
+                app.Type("OK");
+                app.Screen("Button: Sign In");
+                app.Type("4 ", "5");
                 app.WaitFor("Password cannot be empty");
-                app.Type("OK", "2 NOPE", "4 super1", "5");
+                app.Type("OK");
+                app.Screen("Button: Sign In");
+                app.Type("2 NOPE", "4 super1", "5");
                 app.WaitFor("No such Customer ID exists! Please approach HR to obtain the Customer ID");
             }
         }
