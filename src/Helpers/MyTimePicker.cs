@@ -32,8 +32,7 @@ namespace TMSApp.Helpers
         {
             if (NullableTime != null)
             {
-                if (_format == null && NullableTime != null)
-                    this.Format = "HH:mm";
+                this.Format = "HH:mm";
 
                 _format = "HH:mm";
                 this.Time = NullableTime.Value;

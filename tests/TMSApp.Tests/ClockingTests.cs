@@ -115,6 +115,8 @@ namespace TMSApp.Tests
                 app.Tap(screen, "Button: Submit");
                 app.WaitFor("Please Enter Clock In/Out (or) Remarks for Mary Manager");
                 app.Type("OK");
+                app.Tap(app.Screen("Tan Ah Kow"), "Time: __:__", "07:00", below: "Mary Manager");
+                screen = app.Screen("Time: 07:00");
                 app.Tap(screen, "Time: 00:00", "17:00");
                 screen = app.Screen("Time: 17:00");
                 app.Tap(screen, "Button: Set Time for All");
@@ -123,11 +125,11 @@ namespace TMSApp.Tests
                 screen = app.Screen("Tan Ah Kow");
                 app.Tap(screen, "Time: 00:00", "20:00");
                 app.Tap(screen, "Button: Set Time for All");
-                screen = app.Screen("Time: 20:00");
-                app.Tap(screen, "Button: Submit");
+                app.Tap(app.Screen("Time: 20:00"), "Time: 20:00", "21:00", below: "Mary Manager");
+                app.Tap(app.Screen("Time: 21:00"), "Button: Submit");
                 app.WaitFor("Clock In/Out Updated successfully");
                 app.Type("OK", "tab History");
-                app.Screen("Tan Ah Kow at 08:00 PM");
+                Assert.Contains("Tan Ah Kow at 08:00 PM", app.Screen("Mary Manager at 09:00 PM"));
             }
         }
 
