@@ -533,6 +533,7 @@ namespace TMSApp.ViewModels
                 {
                     if (OTP == GOtp)
                     {
+                        TimerStopEmail();
                         DataSet geturl = await App.ServiceManager.GetServiceUrlAsync(customerID);
 
                         if (geturl.Tables.Count > 0 && geturl.Tables[0].Rows.Count > 0)

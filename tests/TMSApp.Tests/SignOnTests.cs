@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using OtpNet;
 using Xunit;
 
@@ -14,7 +15,7 @@ namespace TMSApp.Tests
         [Fact]
         public void AnEmailedCodeExpiresCanBeSentAgainAndSignsIn()
         {
-            using (var service = RunningProgram.StartService(data => data.Replace("name=\"Timerexpiry\" value=\"30\"", "name=\"Timerexpiry\" value=\"3\"")))
+            using (var service = RunningProgram.StartService(data => data.Replace("name=\"Timerexpiry\" value=\"30\"", "name=\"Timerexpiry\" value=\"6\"")))
             using (var app = RunningProgram.StartApp())
             {
                 SignInTests.SignIn(app, "MAIL", "supervisor", "super1");
@@ -33,6 +34,8 @@ namespace TMSApp.Tests
                 app.Tap(screen, "Entry [OTP]", second);
                 app.Tap(screen, "Button: Verify");
                 app.Screen("Tabs: [Location]");
+                Thread.Sleep(7000);
+                Assert.DoesNotContain("OTP has expired", app.Unseen);
             }
         }
 
