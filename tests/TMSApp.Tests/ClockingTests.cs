@@ -134,7 +134,7 @@ namespace TMSApp.Tests
         }
 
         [Fact]
-        public void SettingsAreKeptAndLogOutForgetsTheUserWhenNotRemembered()
+        public void SettingsAreKeptAndLogOutsReturnToSignIn()
         {
             using (RunningProgram.StartService())
             {
@@ -157,6 +157,15 @@ namespace TMSApp.Tests
                     screen = app.Screen("Button: Sign In");
                     Assert.Contains("Entry [Customer ID]: DEMO", screen);
                     Assert.Contains("Entry [Username]: " + Environment.NewLine, screen);
+                    app.Type("3 supervisor", "4 super1", "5");
+                    app.Screen("Tabs:");
+                    app.Type("tab Clock");
+                    app.Tap(app.Screen("[Clock In]"), "Entry [NRIC or Name]", "Tan");
+                    app.Tap(app.Screen("Button: Tan Ah Kow"), "Button: Tan Ah Kow");
+                    app.Tap(app.Screen("Button: Take Photo"), "Button: Take Photo");
+                    app.WaitFor("Attendance Submitted");
+                    app.Type("OK");
+                    app.Screen("Button: Sign In");
                 }
             }
         }

@@ -62,7 +62,7 @@ namespace Android.Graphics
 
     public class Bitmap
     {
-        public enum CompressFormat { Jpeg, Png }
+        public enum CompressFormat { Jpeg }
 
         internal System.Drawing.Bitmap Image;
 
@@ -84,10 +84,7 @@ namespace Android.Graphics
 
         public bool Compress(CompressFormat format, int quality, Stream stream)
         {
-            if (format == CompressFormat.Png)
-                Image.Save(stream, ImageFormat.Png);
-            else
-                SaveJpeg(Image, quality, stream);
+            SaveJpeg(Image, quality, stream);
             return true;
         }
 

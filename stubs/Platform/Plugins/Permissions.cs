@@ -1,5 +1,5 @@
 // Stand-in for Plugin.Permissions and Plugin.CurrentActivity: every permission is granted, and the
-// current activity is the one that the host started.
+// activity's state changes are not reported.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -48,13 +48,8 @@ namespace Plugin.CurrentActivity
     {
         public static CrossCurrentActivity Current { get; } = new CrossCurrentActivity();
 
-        public Android.App.Activity Activity { get; private set; }
-
         public event EventHandler<ActivityEventArgs> ActivityStateChanged;
 
-        public void Init(Android.App.Activity activity, Android.OS.Bundle bundle)
-        {
-            Activity = activity;
-        }
+        public void Init(Android.App.Activity activity, Android.OS.Bundle bundle) { }
     }
 }
