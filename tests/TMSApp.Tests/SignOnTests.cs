@@ -61,7 +61,10 @@ namespace TMSApp.Tests
             {
                 SignInTests.SignIn(app, "TOTP", "supervisor", "super1");
                 var screen = app.Screen("Button: Verify");
-                app.Tap(screen, "Entry [OTP]", new Totp(Encoding.UTF8.GetBytes("SUPERVISOR" + "SAMKEY2026")).ComputeTotp());
+                var totp = new Totp(Encoding.UTF8.GetBytes("SUPERVISOR" + "SAMKEY2026"));
+                if (totp.RemainingSeconds() < 5)
+                    Thread.Sleep(totp.RemainingSeconds() * 1000 + 500);
+                app.Tap(screen, "Entry [OTP]", totp.ComputeTotp());
                 app.Tap(screen, "Button: Verify");
                 app.Screen("Tabs: [Location]");
             }
