@@ -6,7 +6,7 @@ namespace TMSApp.Tests
     /// <summary>The supervisor's and worker's jobs: Location, Clock In with scan and photo, Mass Clock In/Out, History, Settings.</summary>
     public class ClockingTests
     {
-        static RunningProgram SignedIn(string customer, string user = "supervisor", string password = "super1")
+        internal static RunningProgram SignedIn(string customer, string user = "supervisor", string password = "super1")
         {
             var app = RunningProgram.StartApp();
             SignInTests.SignIn(app, customer, user, password);

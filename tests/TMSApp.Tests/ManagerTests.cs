@@ -11,10 +11,8 @@ namespace TMSApp.Tests
         /// <summary>A supervisor clocks the Marina Office in at 08:00 and out at 17:30 yesterday.</summary>
         static void SubmitMassClockInOut()
         {
-            using (var app = RunningProgram.StartApp())
+            using (var app = ClockingTests.SignedIn("DEMO"))
             {
-                SignInTests.SignIn(app, "DEMO", "supervisor", "super1");
-                app.Screen("Tabs:");
                 app.Type("tab Mass");
                 app.Tap(app.Screen("Tan Ah Kow"), "Date:", Yesterday);
                 var screen = app.Screen("Date: " + Yesterday);
@@ -28,21 +26,13 @@ namespace TMSApp.Tests
             }
         }
 
-        static RunningProgram Manager()
-        {
-            var app = RunningProgram.StartApp();
-            SignInTests.SignIn(app, "DEMO", "manager", "manager1");
-            app.Screen("Tabs:");
-            return app;
-        }
-
         [Fact]
         public void ApprovalGroupsByWorkerShowsDetailsAndApprovesAll()
         {
             using (RunningProgram.StartService())
             {
                 SubmitMassClockInOut();
-                using (var app = Manager())
+                using (var app = ClockingTests.SignedIn("DEMO", "manager", "manager1"))
                 {
                     var screen = app.Screen("Tan Ah Kow");
                     Assert.Contains("2 normal / 9:30 clocked time", screen);
@@ -64,7 +54,7 @@ namespace TMSApp.Tests
             using (RunningProgram.StartService())
             {
                 SubmitMassClockInOut();
-                using (var app = Manager())
+                using (var app = ClockingTests.SignedIn("DEMO", "manager", "manager1"))
                 {
                     app.Type("tab Movements");
                     app.Tap(app.Screen("Page: Movements"), "Date:", Yesterday);
