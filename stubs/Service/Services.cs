@@ -47,8 +47,9 @@ namespace TMSApp.Service
             this.customer = customer;
         }
 
-        Employee User(string username) => data.Employees.FirstOrDefault(e => e.User != null && e.User.Equals(username?.Trim(), StringComparison.OrdinalIgnoreCase))
-            ?? throw new ArgumentException("Unknown user " + username);
+        Employee Find(string username) => data.Employees.FirstOrDefault(e => e.User != null && e.User.Equals(username?.Trim(), StringComparison.OrdinalIgnoreCase));
+
+        Employee User(string username) => Find(username) ?? throw new ArgumentException("Unknown user " + username);
 
         Employee Check(string username, byte[] passwordHashed)
         {
@@ -60,7 +61,7 @@ namespace TMSApp.Service
 
         public byte[] IsValidUser(string username, string password)
         {
-            var user = data.Employees.FirstOrDefault(e => e.User != null && e.User.Equals(username?.Trim(), StringComparison.OrdinalIgnoreCase));
+            var user = Find(username);
             return user != null && user.Password == password ? user.PasswordHash : null;
         }
 
@@ -77,7 +78,11 @@ namespace TMSApp.Service
 
         public LocationData[] GetLocations() => data.Sites.ToArray();
 
-        public LocationData[] GetUserLocations(string username) => data.Sites.Where(s => User(username).Sites.Contains(s.id)).ToArray();
+        public LocationData[] GetUserLocations(string username)
+        {
+            var sites = User(username).Sites;
+            return data.Sites.Where(s => sites.Contains(s.id)).ToArray();
+        }
 
         public RemarksList[] GetRemarks(string username) => data.Remarks.ToArray();
 
