@@ -314,6 +314,7 @@ namespace TMSApp
 
         private void Locator_PositionChanged(object sender, PositionEventArgs e)
         {
+            userLocation = e.Position;
             var pos = new Xamarin.Forms.Maps.Position(e.Position.Latitude, e.Position.Longitude);
             // The map is re-centred and the nearest site re-picked only when the position changes.
             // Only sites within minDistance count, and when none is in range the previous

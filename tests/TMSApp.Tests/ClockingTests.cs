@@ -20,9 +20,11 @@ namespace TMSApp.Tests
             using (RunningProgram.StartService())
             using (var app = SignedIn("DEMO"))
             {
-                var screen = app.Screen("Picker [Location]: Marina Office");
-                app.Tap(screen, "Pin: Jurong Warehouse");
-                app.WaitFor("You are outside the range of selected region Jurong Warehouse");
+                app.Screen("Picker [Location]: Marina Office");
+                app.Type("gps 1.3330 103.7437");
+                app.Tap(app.Screen("Picker [Location]: Jurong Warehouse"), "Pin: Marina Office");
+                var shown = app.WaitFor("You are outside the range of selected region Marina Office");
+                Assert.DoesNotContain("selected region Jurong Warehouse", shown);
             }
         }
 
