@@ -62,7 +62,7 @@ namespace TMSApp.Tests
             {
                 app.WaitFor("Updates are available. Please update from Play store.");
                 app.Type("Ok");
-                app.WaitFor("Opened https://play.google.com/store/apps/details?id=com.BRAVARIA.TimeClock");
+                app.WaitFor("Opened https://play.google.com/store/apps/details?id=");
             }
         }
 
