@@ -29,6 +29,7 @@ namespace TMSApp
 
 		Button submitButton;
 		bool usedScan;
+		string scannedCode;
 		Grid scanGrid;
 		StackLayout workerSelectedInfo;
 		ZXingScannerView zxing;
@@ -294,6 +295,7 @@ namespace TMSApp
 					Device.BeginInvokeOnMainThread(() =>
 					{
 						usedScan = true;
+						scannedCode = result.Text;
 						SearchForEmplyees(result.Text);
 					});
 			}
@@ -433,6 +435,7 @@ namespace TMSApp
 						zxing.IsAnalyzing = true;
 					}
 				}
+				usedScan = false;
 				SearchForEmplyees(search.Text);
 			}
 			else if (search.Text.Length == 0 && ShowScanBarCode == "Y")
@@ -530,16 +533,21 @@ namespace TMSApp
 		async void Service_GetWorkersFilteredCompleted(object sender, GetWorkersFilteredCompletedEventArgs e)
 		{
 			SetState(ClockInState.SelectWorker);
+			if (e.Error != null)
+			{
+				await DisplayAlert("Error", e.Error.Message, "OK");
+				return;
+			}
 			var workers = e.Result;
 			isscanneropened = true;
 
-			// A scan selects the first match without asking. The failure message quotes the search
-			// box text, not the scanned text.
+			// A scan selects the first match without asking. The failure message quotes the scanned
+			// text.
 			if (usedScan && ShowScanBarCode == "Y")
 			{
 				if (workers == null || workers.Length == 0)
 				{
-					await DisplayAlert("Failed", string.Format("Failed to find employee with name/ID of {0}.", search.Text), "OK");
+					await DisplayAlert("Failed", string.Format("Failed to find employee with name/ID of {0}.", scannedCode), "OK");
 					if (ShowScanBarCode == "Y" && ShowHideBarCodeScanner != null)
 					{
 						ShowHideBarCodeScanner.IsVisible = true;
@@ -865,10 +873,15 @@ namespace TMSApp
 		}
 
 		/// <summary>
-		/// This can be raised off the UI thread, so the UI updates are marshalled.
+		/// This can be raised off the UI thread, so it then runs again on the UI thread.
 		/// </summary>
 		void Model_Completed(bool success, string error)
 		{
+			if (Device.IsInvokeRequired)
+			{
+				Device.BeginInvokeOnMainThread(() => Model_Completed(success, error));
+				return;
+			}
 			if (success)
 			{
 				activity.IsVisible = false;
@@ -991,6 +1004,13 @@ namespace TMSApp
 				if (ShowScanBarCode == "Y" || ShowTakePhoto == "Y")
 				{
 					ShowHideBarCodeScanner.IsEnabled = false;
+					// A scanner hidden with "Hide Scan" is added again, hidden, to take the picture.
+					if (zxing == null)
+					{
+						stack.Children.Add(GetZXing());
+						scanGrid.IsVisible = false;
+						zxing.IsScanning = true;
+					}
 					zxing.TakePicture();
 				}
 				else

@@ -71,7 +71,7 @@ namespace TMSApp
         }
 
         /// <summary>
-        /// Async void: failures from the service call are not observed by callers. The indicator is
+        /// Async void: a failed service call is shown here and stops the spinner. The indicator is
         /// handed to the grid, which is then responsible for hiding it once data is bound.
         /// </summary>
         public async void BindData()
@@ -79,9 +79,18 @@ namespace TMSApp
             await App.CheckConnection();
             if (App.IsNetworkAccessing)
             {
-                MovementData[] movements = await App.ServiceManager.GetMovementDataForDay(User.username, User.passwordHash, dateSelected, true, 0, false);
+                try
+                {
+                    MovementData[] movements = await App.ServiceManager.GetMovementDataForDay(User.username, User.passwordHash, dateSelected, true, 0, false);
 
-                grid.BindData(movements, Indicator);
+                    grid.BindData(movements, Indicator);
+                }
+                catch (Exception ex)
+                {
+                    await Application.Current.MainPage.DisplayAlert("Error", ex.Message, "OK");
+                    Indicator.IsRunning = false;
+                    Indicator.IsVisible = false;
+                }
             }
             else
             {

@@ -158,9 +158,8 @@ namespace TMSApp
             {
                 if (await CrossPermissions.Current.CheckPermissionStatusAsync(Permission.Location) == PermissionStatus.Granted)
                 {
-                    // 10000 ticks is 1 ms, so this request can time out often; the catch then
-                    // swallows the error.
-                    var position = await CrossGeolocator.Current.GetPositionAsync(TimeSpan.FromTicks(10000));
+                    // Waits up to 10 seconds for a fix; the catch swallows a time-out.
+                    var position = await CrossGeolocator.Current.GetPositionAsync(TimeSpan.FromMilliseconds(10000));
 
                     userLocation = position;
                 }
@@ -198,7 +197,7 @@ namespace TMSApp
 
                 if (status == PermissionStatus.Granted)
                 {
-                    var position = await CrossGeolocator.Current.GetPositionAsync(TimeSpan.FromTicks(10000));
+                    var position = await CrossGeolocator.Current.GetPositionAsync(TimeSpan.FromMilliseconds(10000));
                     userLocation = position;
                     // Auto-selection only happens when nothing is chosen yet. Setting
                     // SelectedIndex also fires SelectLocation_SelectedIndexChanged, which may

@@ -49,7 +49,6 @@ namespace TMSApp
 
 
             layout.Children.Add(TMSApp.Helpers.UI.LabelForEntry(selectLocation, "Location", 150));
-            selectLocation.SelectedIndexChanged += SelectLocation_SelectedIndexChanged;
 
             datePicker = new DatePicker();
             datePicker.Date = DateTime.Now;
@@ -111,7 +110,7 @@ namespace TMSApp
 
             grid.IsVisible = false;
             // With exactly one location, it is preselected and the grid loads for that location
-            // with zero times.
+            // with zero times, once: the picker's handler is attached afterwards.
             if ( locations.Length==1)
             {
                 selectLocation.SelectedIndex = 0;
@@ -119,6 +118,7 @@ namespace TMSApp
                 BindData("00:00", "00:00");
                 grid.IsVisible = true;
             }
+            selectLocation.SelectedIndexChanged += SelectLocation_SelectedIndexChanged;
         }
 
         private void DatePicker_DateSelected(object sender, DateChangedEventArgs e)
@@ -333,8 +333,16 @@ namespace TMSApp
             {
 
                 indicator.IsVisible = true;
-                var result = await App.ServiceManager.GetEmployeesForLocations(TMSApp.Helpers.User.username, Convert.ToInt32(locations[selectLocation.SelectedIndex].id), dateSelected , true);
-                grid.BindDataMass(result, indicator, Convert.ToInt32(locations[selectLocation.SelectedIndex].id), InTime, OutTime, TMSApp.Helpers.User.username);
+                try
+                {
+                    var result = await App.ServiceManager.GetEmployeesForLocations(TMSApp.Helpers.User.username, Convert.ToInt32(locations[selectLocation.SelectedIndex].id), dateSelected , true);
+                    grid.BindDataMass(result, indicator, Convert.ToInt32(locations[selectLocation.SelectedIndex].id), InTime, OutTime, TMSApp.Helpers.User.username);
+                }
+                catch (Exception ex)
+                {
+                    await Application.Current.MainPage.DisplayAlert("Error", ex.Message, "OK");
+                    indicator.IsVisible = false;
+                }
             }
         }
     

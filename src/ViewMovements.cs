@@ -50,12 +50,14 @@ namespace TMSApp
 
             layout.Children.Add(picker);
             // Set before the handler is attached, so this selection does not start a load.
-            // BindEmployeeGrid below starts it.
+            // BindEmployeeGrid below starts it, for the location and day the controls show.
             picker.SelectedIndex = 0;
+            locationSelected = 0;
             picker.SelectedIndexChanged += SelectLocation_SelectedIndexChanged;
 
             DatePicker datePicker = new DatePicker();
             datePicker.Date = DateTime.Now;
+            dateSelected = datePicker.Date;
             datePicker.DateSelected += DatePicker_DateSelected;
             layout.Children.Add(UI.LabelForEntry(datePicker, "Day"));
 
@@ -107,8 +109,13 @@ namespace TMSApp
                 HeightRequest = 100,
                 Color = Color.Red
             };
-            // Each completion passes a new indicator to the grid.
-            grid.BindData(e.Result, activity);
+            // Each completion passes a new indicator to the grid; a failed call binds no rows and
+            // says why.
+            if (e.Error != null)
+            {
+                DisplayAlert("Error", e.Error.Message, "OK");
+            }
+            grid.BindData(e.Error == null ? e.Result : new MovementData[0], activity);
         }
     }
 }

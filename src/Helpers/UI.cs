@@ -21,7 +21,7 @@ namespace TMSApp.Helpers
             get
             {
                 // Grey at 40 percent opacity.
-                return Color.FromRgba(120, 120, 120, 0.4d);
+                return Color.FromRgba(120, 120, 120, 102);
             }
         }
 

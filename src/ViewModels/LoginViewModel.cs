@@ -355,7 +355,8 @@ namespace TMSApp.ViewModels
                                         tenantURL = drow["AZURE_TENANT_URL"].ToString().Trim();
                                         returnURL = drow["AZURE_RETURN_URL"].ToString().Trim();
 
-                                        await AzureADLogin();
+                                        if (!await AzureADLogin())
+                                            return;
 
                                         int _check = 0;
                                         Exception ex = null;
@@ -648,7 +649,11 @@ namespace TMSApp.ViewModels
             }
         }
 
-        public async Task AzureADLogin()
+        /// <summary>
+        /// True once the user's name is read from the profile; on any failure it says so, ends
+        /// the login and returns false.
+        /// </summary>
+        public async Task<bool> AzureADLogin()
         {
             try
             {
@@ -673,24 +678,26 @@ namespace TMSApp.ViewModels
                         if (authenticationResult != null)
                         {
                             App.AuthenticationResult = authenticationResult;
-                            await RefreshUserDataAsync(
+                            return await RefreshUserDataAsync(
                                   App.AuthenticationResult.AccessToken,
                                   GraphResourceURI);
                         }
+                        await Application.Current.MainPage.DisplayAlert("Authentication Failed AzureAD", "Azure AD sign-in did not complete.", "OK");
+                        MessagingCenter.Send<LoginViewModel>(this, "endLogin");
 
                     }
                     else
                     {
                         await Application.Current.MainPage.DisplayAlert("Error", "ADFS / Azure AD is not enabled. Please check with your adminstrator.", "OK");
                         MessagingCenter.Send<LoginViewModel>(this, "endLogin");
-                        return;
+                        return false;
                     }
                 }
                 else
                 {
                     await Application.Current.MainPage.DisplayAlert("Error", "ADFS / Azure AD is not enabled. Please check with your adminstrator.", "OK");
                     MessagingCenter.Send<LoginViewModel>(this, "endLogin");
-                    return;
+                    return false;
                 }
 
 
@@ -704,10 +711,10 @@ namespace TMSApp.ViewModels
 
 
             }
-
+            return false;
         }
 
-        public async Task RefreshUserDataAsync(string token, string GraphResourceURI)
+        public async Task<bool> RefreshUserDataAsync(string token, string GraphResourceURI)
         {
             HttpClient httpClient = new HttpClient();
             var request = new HttpRequestMessage(HttpMethod.Get, GraphResourceURI + "/v1.0/me");
@@ -729,13 +736,14 @@ namespace TMSApp.ViewModels
                 }
 
                 username = usernameWithoutDomain;
-
+                return true;
 
             }
             else
             {
                 await Application.Current.MainPage.DisplayAlert("Something went wrong with the API call", content, "OK");
                 MessagingCenter.Send<LoginViewModel>(this, "endLogin");
+                return false;
             }
 
         }

@@ -264,8 +264,8 @@ namespace TMSApp.ViewModels
             {
                 string errorMSG = "Failed to submit information. Please try again.";
                 // The error text is passed on every call, including a successful one; receivers
-                // should check the success flag first.
-                this.Completed?.Invoke(e.SubmitMovementResult, errorMSG);
+                // should check the success flag first. A failed call counts as not submitted.
+                this.Completed?.Invoke(e.Error == null && e.SubmitMovementResult, errorMSG);
             }
             catch (Exception ex)
             {

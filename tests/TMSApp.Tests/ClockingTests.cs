@@ -42,9 +42,9 @@ namespace TMSApp.Tests
         }
 
         [Fact]
-        public void ClockingInMakesTheNextChoiceAClockOut()
+        public void ClockingInMakesTheNextChoiceAClockOutAndAFailedSubmissionIsShown()
         {
-            using (RunningProgram.StartService())
+            using (var service = RunningProgram.StartService())
             using (var app = SignedIn("DEMO"))
             {
                 app.Type("tab Clock");
@@ -56,14 +56,19 @@ namespace TMSApp.Tests
                 app.Type("OK");
                 app.Tap(app.Screen("Entry [NRIC or Name]"), "Entry [NRIC or Name]", "Tan");
                 app.Tap(app.Screen("Button: Tan Ah Kow"), "Button: Tan Ah Kow");
-                app.Screen("Clocking Out Employee (0 hours 0 minutes)");
+                var screen = app.Screen("Clocking Out Employee (0 hours 0 minutes)");
+                using (RunningProgram.RestartServiceWithNewPasswords(service))
+                {
+                    app.Tap(screen, "Button: Take Photo");
+                    app.WaitFor("Failed to submit information. Please try again.");
+                }
             }
         }
 
         [Fact]
-        public void AWorkerClocksHimselfAndHistoryShowsTheDayChosen()
+        public void AWorkerClocksHimselfAndHistoryShowsTheDayChosenOrTheError()
         {
-            using (RunningProgram.StartService())
+            using (var service = RunningProgram.StartService())
             using (var app = SignedIn("DEMO", "worker", "worker1"))
             {
                 app.Type("tab Clock");
@@ -72,22 +77,37 @@ namespace TMSApp.Tests
                 app.Type("OK", "tab History");
                 var screen = app.Screen("Wendy Worker at");
                 app.Tap(screen, "Date:", DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"));
-                Assert.DoesNotContain("Wendy Worker at", app.Screen("Date: " + DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd")));
+                screen = app.Screen("Date: " + DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"));
+                Assert.DoesNotContain("Wendy Worker at", screen);
+                using (RunningProgram.RestartServiceWithNewPasswords(service))
+                {
+                    app.Tap(screen, "Date:", DateTime.Today.ToString("yyyy-MM-dd"));
+                    app.WaitFor("Alert: Error ---" + Environment.NewLine + "Invalid username or password.");
+                }
             }
         }
 
         [Fact]
-        public void AScannedCodeChoosesItsEmployee()
+        public void AScannedCodeChoosesItsEmployeeATypedNameListsAndAHiddenScannerStillSubmits()
         {
-            using (RunningProgram.StartService())
+            using (RunningProgram.StartService(data => data.Replace("<setting name=\"GlobalGeofence\" value=\"N\" />", "")))
             using (var app = SignedIn("SCAN"))
             {
+                app.Type("tab Clock");
                 app.Tap(app.Screen("Button: Click Here to Scan"), "Button: Click Here to Scan");
                 app.Tap(app.Screen("Camera (scanning"), "Camera", "E999");
                 app.WaitFor("Failed to find employee");
                 app.Type("OK");
                 app.Tap(app.Screen("Camera (scanning"), "Camera", "E004");
-                app.Screen("Button: Tan Ah Kow");
+                app.Tap(app.Screen("Button: Location (Marina Office)"), "Button: Tan Ah Kow");
+                app.Tap(app.Screen("Entry [NRIC or Name]"), "Entry [NRIC or Name]", "Tan");
+                var screen = app.Screen("Button: Tan Ah Kow");
+                Assert.DoesNotContain("Button: Location", screen);
+                app.Tap(screen, "Button: Click Here to Scan");
+                app.Tap(app.Screen("Button: Hide Scan"), "Button: Hide Scan");
+                app.Tap(app.Screen("Button: Click Here to Scan"), "Button: Tan Ah Kow");
+                app.Tap(app.Screen("Button: Take Photo"), "Button: Take Photo");
+                app.WaitFor("Attendance Submitted");
             }
         }
 

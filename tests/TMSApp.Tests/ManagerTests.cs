@@ -49,9 +49,9 @@ namespace TMSApp.Tests
         }
 
         [Fact]
-        public void MovementsShowTheDayForAllSitesOrOne()
+        public void MovementsShowTheDayForAllSitesOrOneAndTheError()
         {
-            using (RunningProgram.StartService())
+            using (var service = RunningProgram.StartService())
             {
                 SubmitMassClockInOut();
                 using (var app = ClockingTests.SignedIn("DEMO", "manager", "manager1"))
@@ -63,6 +63,17 @@ namespace TMSApp.Tests
                     Assert.DoesNotContain("Tan Ah Kow", app.Screen("Picker [Location]: Jurong Warehouse"));
                     app.Tap(screen, "Picker [Location]", "Marina Office");
                     app.Screen("Tan Ah Kow at 05:30 PM");
+                    app.Type("tab Approval", "tab Movements");
+                    screen = app.Screen("Picker [Location]: All Locations");
+                    while (screen.Contains("(busy)"))
+                        screen = app.Refresh("Picker [Location]: All Locations");
+                    Assert.Contains("Date: " + DateTime.Today.ToString("yyyy-MM-dd"), screen);
+                    Assert.DoesNotContain("Tan Ah Kow", screen);
+                    using (RunningProgram.RestartServiceWithNewPasswords(service))
+                    {
+                        app.Tap(screen, "Date:", Yesterday);
+                        app.WaitFor("Alert: Error ---" + Environment.NewLine + "Invalid username or password.");
+                    }
                 }
             }
         }

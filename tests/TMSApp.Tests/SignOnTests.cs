@@ -85,13 +85,17 @@ namespace TMSApp.Tests
         }
 
         [Fact]
-        public void AzureAdSignsInAsTheProfilesUserUnlessDisabled()
+        public void AzureAdSignsInAsTheProfilesUserUnlessDisabledOrFailed()
         {
-            using (RunningProgram.StartService())
+            using (RunningProgram.StartService(data => data.Replace("</tms>", "<customer id=\"FAILAZURE\" auth=\"AzureAD\"><sso ADFS_SSO_ENABLED=\"Y\" AZURE_APPID=\"a\" AZURE_TENANT_URL=\"https://login.example/a\" AZURE_RETURN_URL=\"\" /></customer></tms>")))
             using (var app = RunningProgram.StartApp())
             {
                 app.Screen("Sign In");
-                app.Type("2 NOAZURE", "5");
+                app.Type("2 FAILAZURE", "3 supervisor", "5");
+                app.WaitFor("Azure AD sign-in did not complete.");
+                app.Type("OK");
+                app.Tap(app.Screen("Button: Sign In"), "Entry [Customer ID]", "NOAZURE");
+                app.Tap(app.Screen("Entry [Customer ID]: NOAZURE"), "Button: Sign In");
                 app.WaitFor("Not Configure Azure AD for this Customer ID");
                 app.Type("OK");
                 app.Tap(app.Screen("Button: Sign In"), "Entry [Customer ID]", "AZURE");
